@@ -350,7 +350,7 @@ public sealed class MainViewModel : NotifyBase, IDisposable
 
         try
         {
-            var accounts = await _steamDiscovery.DiscoverAsync();
+            var accounts = await _steamDiscovery.DiscoverAsync(CancellationToken.None);
             SteamAccounts.Clear();
             foreach (var account in accounts) SteamAccounts.Add(account);
 
@@ -413,7 +413,7 @@ public sealed class MainViewModel : NotifyBase, IDisposable
                     account.ActiveExternalBanCount,
                     account.ExternalBanCount,
                     account.ExternalBans,
-                    isBannedInActiveServer: true));
+                    ExternalBansChecked: true));
             }
             // The active account is chosen again from the server's Active flags, not from local
             // discovery. If the server marks none, this becomes null.
