@@ -9,7 +9,7 @@ namespace ZalreMex.Check.Tests;
 public sealed class CheckApiClientTests
 {
     [Fact]
-    public async Task ClaimThenUpdate_SendsBearerToken_AndRefusedClaimShowsPanelError()
+    public async Task ClaimThenUpdate_SendsBearerToken_AndRefusedClaimShowsPanelErrorOrStatus()
     {
         var port = FreePort();
         using var listener = new HttpListener();
@@ -27,7 +27,9 @@ public sealed class CheckApiClientTests
                     ? (200, """{"token":"t-1","session":{"id":"s-1","status":"open"},"check":{"id":"c-1","steamId":"76561198000000001","server":{"id":"srv","name":"Rust EU"},"startedAt":"2026-12-13T10:00:00Z","ipComparison":"match","stats":{"kills":3}}}""")
                     : context.Request.HttpMethod == "PATCH"
                         ? (200, """{"ok":true,"session":{"status":"running","progressPercent":40}}""")
-                        : (404, """{"error":"Активный вызов для этого Steam не найден."}""");
+                        : body.Contains("76561198000000003")
+                            ? (503, "")
+                            : (404, """{"error":"Активный вызов для этого Steam не найден."}""");
                 context.Response.StatusCode = status;
                 context.Response.ContentType = "application/json";
                 await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(reply));
@@ -42,11 +44,13 @@ public sealed class CheckApiClientTests
             var update = await client.UpdateAsync(new SessionUpdateRequest { Status = "running", ProgressPercent = 40 }, CancellationToken.None);
             using var refusedClient = new CheckApiClient();
             var refused = await Assert.ThrowsAnyAsync<Exception>(() => refusedClient.ClaimAsync(Claim("76561198000000002")));
+            var failed = await Assert.ThrowsAnyAsync<Exception>(() => refusedClient.ClaimAsync(Claim("76561198000000003")));
 
             Assert.Equal("Rust EU", claim.Check.Server.Name);
             Assert.Equal(40, update.Session.ProgressPercent);
             Assert.Equal("PATCH /api/client/session Bearer t-1", requests[1]);
             Assert.Equal("Активный вызов для этого Steam не найден.", refused.Message);
+            Assert.Contains("503", failed.Message);
             await Assert.ThrowsAsync<InvalidOperationException>(() =>
                 refusedClient.UpdateAsync(new SessionUpdateRequest { Status = "running", ProgressPercent = 0 }, CancellationToken.None));
         }
