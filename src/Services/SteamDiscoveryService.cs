@@ -311,7 +311,7 @@ public sealed class SteamDiscoveryService
         }
     }
 
-    private static string? ReadRegistryString(RegistryKey root, string path, string name)
+    internal static string? ReadRegistryString(RegistryKey root, string path, string name)
     {
         try
         {
