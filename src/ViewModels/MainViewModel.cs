@@ -397,13 +397,13 @@ public sealed class MainViewModel : NotifyBase, IDisposable
             // The local accounts are indexed by SteamId so that server-returned accounts can
             // borrow a local persona name, avatar and most-recent flag. ToDictionary throws on a
             // duplicate key, so the local list must hold each SteamId once.
-            var sanitizedAccounts = SteamAccounts.ToDictionary(account => account.SteamId, StringComparer.Ordinal);
+            var localAccounts = SteamAccounts.ToDictionary(account => account.SteamId, StringComparer.Ordinal);
             SteamAccounts.Clear();
             // The server's account list replaces the local one, with active accounts first.
             // Local-only accounts that the server did not return disappear from the list here.
             foreach (var account in _claim.Check.SteamAccounts.OrderByDescending(account => account.Active))
             {
-                sanitizedAccounts.TryGetValue(account.SteamId, out var localAccount);
+                localAccounts.TryGetValue(account.SteamId, out var localAccount);
                 SteamAccounts.Add(new SteamAccount(
                     account.SteamId,
                     account.Name ?? localAccount?.PersonaName,
