@@ -575,7 +575,7 @@ public sealed class MainViewModel : NotifyBase, IDisposable
                     ScanSteps[index].SetRunning();
                     CurrentStep = definition.Label;
                     // Integer progress before a step starts. For example, with 10 steps at index 3
-                    // this gives 30, and completing that step at line 532 gives 40.
+                    // this gives 30, and completing that step gives 40.
                     ProgressPercent = index * 100 / ScanSteps.Count;
                     // Each progress push uses the scan token, so cancelling also aborts an
                     // in-flight update. Any other API failure is swallowed in
