@@ -772,11 +772,11 @@ public sealed class MainViewModel : NotifyBase, IDisposable
         RetryUploadCommand.RaiseCanExecuteChanged();
     }
 
-    private static System.Windows.Media.SolidColorBrush Brush(string color)
+    private static SolidColorBrush Brush(string color)
     {
         // Frozen brushes are immutable, so they can be shared across bindings and threads without
         // change tracking. A new brush is created on every property read.
-        var brush = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         brush.Freeze();
         return brush;
     }
